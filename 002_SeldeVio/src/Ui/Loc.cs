@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace SeldeVio.Ui;
+
+/// <summary>
+/// All user-visible text in one place, German and English, chosen by the system UI language.
+/// </summary>
+internal static class Loc
+{
+    /// <summary>German when the system language is German; English otherwise.</summary>
+    public static bool German { get; set; } =
+        string.Equals(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, "de", StringComparison.OrdinalIgnoreCase);
+
+    private static readonly Dictionary<string, (string De, string En)> Texts = new()
+    {
+        ["title"] = ("RalneLio für ETS", "RalneLio for ETS"),
+        ["subtitle"] = ("Macht eine mit RalneLio geschriebene Projektdatei in ETS 6 importierbar. Dafür importiert und exportiert Ihre eigene, lizenzierte ETS-Installation die Datei neu.",
+                        "Makes a project file written by RalneLio importable in ETS 6. Your own licensed ETS installation imports the file and exports it again."),
+        ["ets.heading"] = ("Installierte ETS", "Installed ETS"),
+        ["ets.searching"] = ("ETS 6 wird gesucht ...", "Looking for ETS 6 ..."),
+        ["ets.found"] = ("ETS 6 gefunden", "ETS 6 found"),
+        ["ets.tested"] = ("getestet", "tested"),
+        ["ets.untested"] = ("nicht getestet", "not tested"),
+        ["ets.notfound"] = ("ETS 6 nicht gefunden", "ETS 6 not found"),
+        ["ets.notfound.help"] = ("Installieren Sie ETS 6 (Windows) oder wählen Sie den Ordner, der ETS6N.exe enthält.",
+                                 "Install ETS 6 (Windows) or choose the folder that contains ETS6N.exe."),
+        ["ets.unsupported"] = ("Diese ETS-Version wird nicht unterstützt (nur ETS 6).", "This ETS version is not supported (ETS 6 only)."),
+        ["ets.incomplete"] = ("Die ETS-Installation ist unvollständig.", "The ETS installation is incomplete."),
+        ["ets.choose"] = ("Ordner wählen…", "Choose folder…"),
+        ["ets.choose.title"] = ("ETS6N.exe der ETS-6-Installation wählen", "Choose ETS6N.exe of the ETS 6 installation"),
+        ["ets.untested.confirm"] = ("Diese ETS-6-Version wurde mit dem Werkzeug nicht getestet. Ich möchte trotzdem fortfahren.",
+                                    "This ETS 6 version was not tested with this tool. Continue anyway."),
+        ["ets.untested.tested"] = ("Getestet mit: {0}", "Tested with: {0}"),
+        ["page.file"] = ("Datei", "File"),
+        ["page.password"] = ("Passwort", "Password"),
+        ["page.destination"] = ("Ziel", "Destination"),
+        ["page.progress"] = ("Fortschritt", "Progress"),
+        ["page.result"] = ("Ergebnis", "Result"),
+        ["file.intro"] = ("Ziehen Sie die von RalneLio geschriebene .knxproj-Datei in dieses Fenster oder wählen Sie sie aus.",
+                          "Drop the .knxproj file written by RalneLio anywhere on this window, or choose it."),
+        ["file.heading"] = ("Projektdatei wählen", "Choose the project file"),
+        ["drop.choose"] = ("Datei wählen…", "Choose file…"),
+        ["drop.replace"] = ("Zum Ändern eine andere Datei hierher ziehen oder klicken", "To change it, drop another file here or click"),
+        ["password.heading"] = ("Projektpasswort eingeben", "Enter the project password"),
+        ["password.intro"] = ("Das Projekt ist passwortgeschützt. ETS braucht das Passwort, um es zu öffnen.",
+                              "The project is password protected. ETS needs the password to open it."),
+        ["password.wrong"] = ("Bitte prüfen Sie das Passwort und geben Sie es erneut ein. ETS prüft das Passwort selbst; die Datei wurde nicht verändert.",
+                              "Check the password and enter it again. ETS checks the password itself; the file was not changed."),
+        ["dest.heading"] = ("Ziel wählen", "Choose the destination"),
+        ["dest.intro"] = ("Hierhin schreibt das Werkzeug die von ETS neu geschriebene Datei.", "This is where the tool writes the file ETS rewrote."),
+        ["dest.input"] = ("Eingabedatei", "Input file"),
+        ["dest.replace"] = ("Die vorhandene Datei ersetzen", "Replace the existing file"),
+        ["dest.exists"] = ("Die Ausgabedatei existiert bereits. Sie wird nur ersetzt, wenn Sie das ausdrücklich bestätigen.",
+                           "The output file exists already. It is replaced only if you confirm that explicitly."),
+        ["dest.same"] = ("Die Ausgabedatei muss sich von der Eingabedatei unterscheiden; die Eingabedatei wird nie verändert.",
+                         "The output file must differ from the input file; the input is never modified."),
+        ["dest.nofolder"] = ("Der Ordner der Ausgabedatei existiert nicht.", "The folder of the output file does not exist."),
+        ["dest.isfolder"] = ("Der Zielpfad ist ein Ordner.", "The target path is a folder."),
+        ["dest.invalid"] = ("Der Zielpfad ist nicht gültig.", "The target path is not valid."),
+        ["progress.heading"] = ("ETS arbeitet", "ETS is working"),
+        ["progress.wait"] = ("Bitte warten. Während des Exports lässt sich das Werkzeug nicht bedienen.",
+                             "Please wait. The tool cannot be used during the export."),
+        ["drop.title"] = ("Projektdatei hierher ziehen", "Drop the project file here"),
+        ["drop.sub"] = ("oder klicken, um eine .knxproj-Datei zu wählen", "or click to choose a .knxproj file"),
+        ["drop.pick.title"] = ("Projektdatei von RalneLio wählen", "Choose the project file written by RalneLio"),
+        ["drop.filter"] = ("ETS-Projektdateien (*.knxproj)|*.knxproj|Alle Dateien|*.*", "ETS project files (*.knxproj)|*.knxproj|All files|*.*"),
+        ["file.protected"] = ("Passwortgeschützt", "Password protected"),
+        ["file.plain"] = ("Ohne Passwort", "No password"),
+        ["file.missing"] = ("Die Datei existiert nicht.", "The file does not exist."),
+        ["file.noproject"] = ("Das ist keine ETS-Projektdatei (kein Projektordner enthalten).", "This is not an ETS project file (no project folder inside)."),
+        ["file.several"] = ("Die Datei enthält mehrere Projekte; ETS importiert ein Projekt je Datei.",
+                            "The file contains several projects; ETS imports one project per file."),
+        ["file.notarchive"] = ("Die Datei lässt sich nicht als Projektarchiv lesen (.knxproj ist eine ZIP-Datei).",
+                               "The file cannot be read as a project archive (.knxproj is a ZIP file)."),
+        ["password.label"] = ("Projektpasswort", "Project password"),
+        ["password.hint"] = ("Das Passwort bleibt im Speicher, wird nur an ETS übergeben und nirgends gespeichert oder protokolliert. Die Ausgabedatei wird mit demselben Passwort geschützt.",
+                              "The password stays in memory, is only handed to ETS and is never stored or logged. The output file is protected with the same password."),
+        ["output.label"] = ("Ausgabedatei", "Output file"),
+        ["output.change"] = ("Ändern…", "Change…"),
+        ["output.save.title"] = ("Ausgabedatei wählen", "Choose the output file"),
+        ["output.exists"] = ("Die Ausgabedatei existiert bereits:\n{0}\n\nErsetzen?", "The output file exists already:\n{0}\n\nReplace it?"),
+        ["output.note"] = ("Die Originaldatei wird nie verändert.", "The original file is never modified."),
+        ["start"] = ("Für ETS exportieren", "Export for ETS"),
+        ["running.note"] = ("ETS arbeitet im Hintergrund. Das kann bei großen Projekten einige Minuten dauern.",
+                            "ETS is working in the background. Large projects can take a few minutes."),
+        ["step.start-ets"] = ("ETS starten (isolierter Speicher)", "Start ETS (isolated store)"),
+        ["step.read-project"] = ("Projektdatei lesen", "Read the project file"),
+        ["step.import"] = ("ETS importiert das Projekt", "ETS imports the project"),
+        ["step.licence"] = ("Lizenz prüfen", "Check the licence"),
+        ["step.export"] = ("ETS exportiert und signiert", "ETS exports and signs"),
+        ["step.verify"] = ("Signaturen mit ETS prüfen", "Verify signatures with ETS"),
+        ["step.clean-up"] = ("Aufräumen", "Clean up"),
+        ["result.ok"] = ("Fertig: ETS hat die Datei neu geschrieben und signiert", "Done: ETS rewrote and signed the file"),
+        ["result.ok.sub"] = ("Die Datei lässt sich jetzt in ETS 6 importieren (Datei > Projekt importieren).",
+                             "The file can now be imported in ETS 6 (File > Import project)."),
+        ["result.fail"] = ("Der Export ist fehlgeschlagen", "The export failed"),
+        ["fail.Failed"] = ("Der Export ist fehlgeschlagen", "The export failed"),
+        ["fail.InvalidInput"] = ("Datei oder Zielpfad nicht nutzbar", "File or target path not usable"),
+        ["fail.EtsUnavailable"] = ("ETS 6 ist nicht nutzbar", "ETS 6 is not usable"),
+        ["fail.PasswordRequired"] = ("Das Projekt ist passwortgeschützt", "The project is password protected"),
+        ["fail.PasswordWrong"] = ("ETS hat das Passwort abgelehnt", "ETS rejected the password"),
+        ["fail.LicenceLimit"] = ("Die ETS-Lizenz erlaubt nicht so viele Geräte", "The ETS licence does not allow that many devices"),
+        ["fail.DevicesDropped"] = ("ETS hat nicht alle Geräte übernommen", "ETS did not keep every device"),
+        ["fail.SignatureCheckFailed"] = ("ETS akzeptiert seine eigene Datei nicht", "ETS does not accept its own file"),
+        ["fail.TopologyIncomplete"] = ("Dem Projekt fehlt die Backbone- oder Hauptlinie, ETS könnte es nicht öffnen",
+                                       "The project lacks the backbone or a main line; ETS could not open it"),
+        ["fail.nothing-written"] = ("Es wurde keine Ausgabedatei geschrieben.", "No output file was written."),
+        ["fact.project"] = ("Projekt", "Project"),
+        ["fact.devices"] = ("Geräte", "Devices"),
+        ["fact.devices.value"] = ("{0} (Eingabedatei: {1})", "{0} (input file: {1})"),
+        ["fact.groups"] = ("Gruppenadressen", "Group addresses"),
+        ["fact.protection"] = ("Passwortschutz", "Password protection"),
+        ["fact.protection.yes"] = ("Ausgabe mit demselben Passwort geschützt", "Output protected with the same password"),
+        ["fact.protection.no"] = ("Nein", "No"),
+        ["fact.certificate"] = ("Zertifikat", "Certificate"),
+        ["fact.certificate.yes"] = ("Ja, von ETS mit Ihrer Lizenz geschrieben", "Yes, written by ETS with your licence"),
+        ["fact.certificate.note"] = ("Das Zertifikat enthält Ihren Lizenznamen und Ihre Lizenznummer (wie bei ETS selbst); bedenken Sie das, wenn Sie die Datei weitergeben.",
+                                     "The certificate contains your licence name and number (as with ETS's own export); keep that in mind when you share the file."),
+        ["fact.certificate.no"] = ("Nein", "No"),
+        ["fact.signatures"] = ("Signaturen", "Signatures"),
+        ["fact.signatures.value"] = ("von ETS geprüft: alle {0} Ordner gültig", "checked by ETS: all {0} folders valid"),
+        ["fact.signatures.before"] = ("Eingabedatei laut ETS: {0}", "Input file according to ETS: {0}"),
+        ["fact.isolation"] = ("Isolierung", "Isolation"),
+        ["fact.isolation.ok"] = ("Ihre ETS-Projekte und -Daten wurden nicht verändert; der temporäre Speicher ist gelöscht.",
+                                 "Your ETS projects and data were not changed; the temporary store is deleted."),
+        ["fact.isolation.changed"] = ("Hinweis: ETS-Daten haben sich während des Laufs geändert. Läuft ETS gerade? Dieses Werkzeug schreibt dort nichts.",
+                                      "Note: ETS data changed during the run. Is ETS running? This tool writes nothing there."),
+        ["fact.output"] = ("Ausgabedatei", "Output file"),
+        ["fact.licence"] = ("ETS-Lizenz", "ETS licence"),
+        ["cert.none.title"] = ("Ohne Zertifikat", "Without certificate"),
+        ["cert.none.text"] = ("ETS hat keine Lizenz gemeldet, mit der es ein Zertifikat schreiben kann. Tipp: Starten Sie ETS 6 vorher und warten Sie, bis es Ihre Lizenz anzeigt. Die Datei ist gültig signiert, hat aber kein Zertifikat: Eine ETS-Installation ohne Support-Lizenz (Feature KnxSupport) importiert sie nur bis zu 5 Geräten.",
+                              "ETS reported no licence that lets it write a certificate. Tip: start ETS 6 first and wait until it shows your licence. The file is validly signed but has no certificate: an ETS installation without a support licence (feature KnxSupport) imports at most 5 devices of it."),
+        ["messages.heading"] = ("Meldungen von ETS", "Messages from ETS"),
+        ["messages.none"] = ("ETS hat keine Warnungen gemeldet.", "ETS reported no warnings."),
+        ["details.heading"] = ("Technische Details", "Technical details"),
+        ["btn.explorer"] = ("Im Ordner zeigen", "Show in folder"),
+        ["btn.another"] = ("Weitere Datei", "Another file"),
+        ["btn.back"] = ("Zurück", "Back"),
+        ["nav.next"] = ("Weiter", "Next"),
+        ["btn.close"] = ("Schließen", "Close"),
+        ["close.running"] = ("Der Export läuft noch. Wirklich beenden? Das temporäre Verzeichnis wird gelöscht.",
+                             "The export is still running. Quit anyway? The temporary folder is deleted."),
+        ["cleanup.failed"] = ("Warnung: Der temporäre Ordner konnte nicht gelöscht werden. Er kann das Projekt enthalten, wie ETS es entschlüsselt hat. Bitte manuell löschen:\n{0}",
+                              "Warning: the temporary folder could not be deleted. It may contain the project as ETS decrypted it. Please delete it manually:\n{0}"),
+        ["footer"] = ("Dieses Werkzeug nutzt Ihre installierte ETS über deren Programmierschnittstellen. ETS ist ein Produkt der KNX Association; es besteht keine Verbindung zu oder Billigung durch die KNX Association. Keine Netzwerkzugriffe, keine Telemetrie.",
+                      "This tool uses your installed ETS through its programming interfaces. ETS is a product of the KNX Association; there is no affiliation with or endorsement by the KNX Association. No network access, no telemetry."),
+    };
+
+    /// <summary>Looks up the catalogue entry for the system language.</summary>
+    public static string T(string key) =>
+        Texts.TryGetValue(key, out var text) ? (German ? text.De : text.En) : key;
+
+    /// <summary>Translates the state values the export result uses.</summary>
+    public static string StateText(string state) => state switch
+    {
+        "SignatureFoundAndValid" => German ? "Signatur gültig" : "signature valid",
+        "SignatureFoundAndInvalid" => German ? "Signatur ungültig" : "signature invalid",
+        "NoSignatureFound" => German ? "keine Signatur" : "no signature",
+        _ => state,
+    };
+
+    /// <summary>A formatted catalogue entry.</summary>
+    public static string F(string key, params object?[] arguments) => string.Format(CultureInfo.CurrentCulture, T(key), arguments);
+}
