@@ -106,7 +106,7 @@ namespace SeldeVio
             {
                 // The file itself was still written.
                 if (outcome.Run?.CertificateWritten != true)
-                    exit = ExitCodes.CertificateRequired;
+                    exit = ExitCodes.NoCertificate;
             }
 
             // The result file is written for failures too, and a write error only warns, so the

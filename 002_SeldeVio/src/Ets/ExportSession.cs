@@ -228,11 +228,7 @@ namespace SeldeVio.Ets
       /// <summary>
       /// The ETS assemblies the session loads, in this order.
       /// </summary>
-      private static readonly string[] EtsAssemblies =
-      {
-         "Knx.Ets.HawkNET", "Knx.Ets.Sdk", "Knx.Ets.ObjectModel", "Knx.Ets.Xml.ObjectModel",
-         "Knx.Ets.ViewModel", "Knx.Ets.ObjectModelWindowsBase", "Knx.Ets.Common", "Autofac", "ETS6N", "log4net",
-      };
+      private static readonly string[] EtsAssemblies = EtsReferenceDumper.EtsInstallation.Assemblies;
 
       private void LoadAssemblies()
       {
