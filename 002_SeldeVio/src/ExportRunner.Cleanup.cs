@@ -20,7 +20,7 @@ namespace SeldeVio
             }
             catch (Exception problem) when (problem is IOException or UnauthorizedAccessException)
             {
-                return $"the temporary folder '{directory}' could not be deleted ({problem.Message}); it may contain the project as ETS decrypted it: delete it manually";
+                return $"the temporary folder '{directory}' could not be deleted: {problem.Message}";
             }
         }
     }

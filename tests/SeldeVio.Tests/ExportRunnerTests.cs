@@ -69,9 +69,7 @@ public class ExportRunnerTests : IDisposable
         Failed(Run(plain), FailureKind.InvalidInput, 2, "the output file '" + existing + "' exists already; it is never overwritten without an explicit choice");
 
         var protectedInput = Archive("Locked.knxproj", "P-0FE3.zip");
-        var cleared = new ProjectPassword("pw");
-        cleared.Clear();
-        Failed(Run(protectedInput, password: cleared), FailureKind.PasswordRequired, 5, "the project is password protected; the project password is needed");
+        Failed(Run(protectedInput), FailureKind.PasswordRequired, 5, "the project is password protected; the project password is needed");
     }
 
     [Fact]
@@ -79,9 +77,14 @@ public class ExportRunnerTests : IDisposable
     {
         var plain = Archive("Haus.knxproj", "P-0FE3/0.xml");
         var nothing = Path.Combine(_folder, "nothing");
-        var outcome = Run(plain, etsDirectory: nothing);
+        // An existing output with --overwrite gets past the input checks; the password never outlives the run.
+        var existing = Path.Combine(_folder, "old.knxproj");
+        File.WriteAllText(existing, "old");
+        var password = new ProjectPassword("pw");
+        var outcome = Run(plain, existing, nothing, password, overwrite: true);
         Failed(outcome, FailureKind.EtsUnavailable, 3, "the directory '" + nothing + "' does not exist");
         Assert.Equal(EtsSupport.NotFound, outcome.Ets.Support);
+        Assert.True(password.IsCleared);
 
         var folder = EtsFolder(new[] { "ETS6N.exe.config" });
         Failed(Run(plain, etsDirectory: folder), FailureKind.EtsUnavailable, 3, "'" + folder + "' contains no ETS6N.exe (this is not an ETS 6 installation)");
