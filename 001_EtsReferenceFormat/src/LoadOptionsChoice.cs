@@ -23,22 +23,19 @@ namespace EtsReference.Format
         public static IReadOnlyList<string> Names { get; } = Choices.Select(c => c.Name).ToArray();
 
         /// <summary>Names match ordinally, so "Full" is not known.</summary>
-        public static bool IsKnown(string name) => Choices.Any(c => string.Equals(c.Name, name, StringComparison.Ordinal));
+        public static bool IsKnown(string name) => Find(name) != null;
 
         /// <summary>The LoadDeviceOptions byte of a known name.</summary>
-        public static int ValueOf(string name)
-        {
-            foreach (var choice in Choices)
-                if (string.Equals(choice.Name, name, StringComparison.Ordinal))
-                    return choice.Value;
-            throw new ArgumentException("unknown --load-options value", nameof(name));
-        }
+        public static int ValueOf(string name) =>
+            Find(name)?.Value ?? throw new ArgumentException("unknown --load-options value", nameof(name));
 
         /// <summary>Every known name but full is a partial download; null or an unknown name is not.</summary>
         public static bool IsPartial(string name) => IsKnown(name) && name != "full";
 
         /// <summary>What the value makes ETS do; null for an unknown name.</summary>
-        public static string MeaningOf(string name) =>
-            Choices.Where(c => string.Equals(c.Name, name, StringComparison.Ordinal)).Select(c => c.Meaning).FirstOrDefault();
+        public static string MeaningOf(string name) => Find(name)?.Meaning;
+
+        private static (string Name, int Value, string Meaning)? Find(string name) =>
+            Choices.Where(c => string.Equals(c.Name, name, StringComparison.Ordinal)).Cast<(string, int, string)?>().FirstOrDefault();
     }
 }

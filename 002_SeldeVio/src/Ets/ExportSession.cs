@@ -444,7 +444,7 @@ namespace SeldeVio.Ets
                try { fullException = Reflect.Call(Reflect.Method(loggingEvent.GetType(), "GetExceptionString") as MethodInfo, loggingEvent) as string; }
                catch (Exception) { /* no exception rendered */ }
                if (!string.IsNullOrWhiteSpace(fullException))
-                  text += " (" + FirstLine(_secrets.Redact(fullException) ?? string.Empty) + ")";
+                  text += " (" + ImportCheckWriter.FirstLine(_secrets.Redact(fullException) ?? string.Empty) + ")";
                text = text.Trim();
                // Messages are deduplicated by level and text together. The same text at WARN and
                // at ERROR is kept twice; empty texts are skipped.
@@ -485,12 +485,6 @@ namespace SeldeVio.Ets
          // stays visible as a possible cause. This works because Finish runs after RunWorkerPhase
          // has set Success.
          return _result.Success && text.StartsWith("Failed to extract ", StringComparison.Ordinal) && text.IndexOf(".zip from container ", StringComparison.Ordinal) > 0;
-      }
-
-      private static string FirstLine(string text)
-      {
-         int newLine = text.IndexOfAny(new[] { '\r', '\n' });
-         return newLine < 0 ? text : text.Substring(0, newLine);
       }
 
       #endregion
