@@ -516,6 +516,9 @@ namespace EtsReference.Format
                     foreach (var e in Require(operation.Address != null, "an 'address' (a group address, e.g. 0/1/22 or 2303)")) yield return e;
                     break;
                 case "rename-group-address":
+                    foreach (var e in Require(operation.Address != null, "an 'address'")) yield return e;
+                    foreach (var e in Require(operation.Name != null, "a 'name' (a text, the new name)")) yield return e;
+                    break;
                 case "delete-group-address":
                     foreach (var e in Require(operation.Address != null, "an 'address'")) yield return e;
                     break;

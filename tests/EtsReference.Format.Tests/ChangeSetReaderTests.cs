@@ -41,7 +41,8 @@ public class ChangeSetReaderTests
                            + "{\"op\":\"create-group-address\",\"address\":\"32/0/0\"},"
                            + "{\"id\":\"bad id!\",\"op\":\"explode\"},"
                            + "{\"id\":\"e\",\"op\":\"set-flags\",\"device\":\"1.1.4\",\"object\":\"-1\",\"flags\":\"CRX\"},"
-                           + "7]}");
+                           + "7,"
+                           + "{\"id\":\"f\",\"op\":\"rename-group-address\",\"address\":\"0/1/2\",\"name\":5}]}");
 
         var errors = changes.Operations.Select(o => o.ParseError).ToList();
         Assert.Equal("the operation needs a 'parameterRef' or a 'parameterInstance' (names the parameter instance); the operation needs a 'value'", errors[0]);
@@ -52,6 +53,7 @@ public class ChangeSetReaderTests
         Assert.Contains("'object' must be a non-negative object number", errors[4]);
         Assert.Contains("'flags' as text may only contain the letters C, R, W, T, U, I and '-'", errors[4]);
         Assert.Equal("the operation is not a JSON object", errors[5]);
+        Assert.Equal("the operation needs a 'name' (a text, the new name)", errors[6]);
         Assert.Contains("3 operation(s) have no 'id' (etstomac-change-set/1 requires one per operation)", changes.Notes);
     }
 
