@@ -139,9 +139,9 @@ public static class ApplyResultWriter
             {
                 // Only the first line of a multi-line message is kept, so one entry takes one line
                 // in the report.
-                var time = ImportCheckWriter.FirstLine(entry.Message);
+                var firstLine = ImportCheckWriter.FirstLine(entry.Message);
                 var reason = ImportCheckWriter.KnownNoticeReason(entry);
-                var display = entry.Level + " " + entry.Logger + ": " + time;
+                var display = entry.Level + " " + entry.Logger + ": " + firstLine;
                 // Known notices are kept for the record but do not count toward the "to review"
                 // number in the summary.
                 if (reason is not null)

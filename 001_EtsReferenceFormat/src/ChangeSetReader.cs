@@ -87,9 +87,9 @@ namespace EtsReference.Format
             var result = new Dictionary<string, string>(StringComparer.Ordinal);
             // Every canonical name also appears among its own aliases, so the canonical spelling
             // itself is found.
-            foreach (var entry2 in table)
-                foreach (var alias in entry2.Value)
-                    result[Normalize(alias)] = entry2.Key;
+            foreach (var entry in table)
+                foreach (var alias in entry.Value)
+                    result[Normalize(alias)] = entry.Key;
             return result;
         }
 
@@ -143,12 +143,12 @@ namespace EtsReference.Format
                     {
                         // The project's SHA-256; without it the member is ignored.
                         if (member.Value is JsonLite.Object project
-                            && project.Members.FirstOrDefault(m => Normalize(m.Key) == "sha256").Value is string prsha)
+                            && project.Members.FirstOrDefault(m => Normalize(m.Key) == "sha256").Value is string projectSha256)
                         {
                             // Every place that names the project's SHA-256 goes through
                             // SetProjectSha256, so two members that disagree raise an error
                             // wherever they appear.
-                            SetProjectSha256(result, prsha);
+                            SetProjectSha256(result, projectSha256);
                             break;
                         }
                         result.IgnoredMembers.Add(member.Key);
@@ -157,8 +157,8 @@ namespace EtsReference.Format
                     case "projectsha256":
                     case "originalsha256":
                     case "sourcesha256":
-                        if (member.Value is string flatsha)
-                            SetProjectSha256(result, flatsha);
+                        if (member.Value is string sha)
+                            SetProjectSha256(result, sha);
                         else
                             result.IgnoredMembers.Add(member.Key);
                         break;
@@ -289,8 +289,8 @@ namespace EtsReference.Format
                 switch (kind)
                 {
                     case "id":
-                        if (member.Value is string op && IsOperationId(op))
-                            operation.Id = op;
+                        if (member.Value is string id && IsOperationId(id))
+                            operation.Id = id;
                         else
                             errors.Add("'" + member.Key + "' must be a text of 1 to 64 characters from A-Z, a-z, 0-9, '.', '_', ':' and '-'");
                         break;

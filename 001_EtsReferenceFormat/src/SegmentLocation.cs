@@ -69,9 +69,9 @@ public sealed class SegmentLocation : IEquatable<SegmentLocation>
     {
         // The reference is relative to the first application object, for example object 7 with a
         // first application object at 5 gives ref2; the file stem still uses the absolute index 7.
-        var space = objectIndex - firstAppObjectIndex;
-        return new SegmentLocation("ets:AppProperty", space, propertyId, offset,
-            Invariant($"ets:AppProperty/ref{space}/occ0/pid{propertyId}/+{offset}/ptr0"),
+        var reference = objectIndex - firstAppObjectIndex;
+        return new SegmentLocation("ets:AppProperty", reference, propertyId, offset,
+            Invariant($"ets:AppProperty/ref{reference}/occ0/pid{propertyId}/+{offset}/ptr0"),
             Invariant($"property-obj{objectIndex}-pid{propertyId}-{Hex8(offset)}"));
     }
 

@@ -1295,7 +1295,7 @@ namespace SeldeVio.Ets
       /// Run the action on the ETS dispatcher thread and wait for it within <see cref="CallTimeout"/>; an exception of the action is rethrown
       /// as <see cref="EtsThrew"/> with the original exception inside.
       /// </summary>
-      private void OnDispatcher(Action change)
+      private void OnDispatcher(Action action)
       {
          Exception thrown = null;
          bool completed = false;
@@ -1307,7 +1307,7 @@ namespace SeldeVio.Ets
             {
                try
                {
-                  change();
+                  action();
                   completed = true;
                }
                catch (TargetInvocationException error) when (error.InnerException != null)
