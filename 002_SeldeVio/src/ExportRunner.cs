@@ -73,11 +73,11 @@ namespace SeldeVio
         /// </summary>
         public static int ExitCodeOf(FailureKind kind) => kind switch
         {
-            FailureKind.None => 0,
-            FailureKind.InvalidInput => 2,
-            FailureKind.EtsUnavailable => 3,
-            FailureKind.PasswordRequired or FailureKind.PasswordWrong => 5,
-            _ => 1,
+            FailureKind.None => ExitCodes.Success,
+            FailureKind.InvalidInput => ExitCodes.UsageError,
+            FailureKind.EtsUnavailable => ExitCodes.EtsUnavailable,
+            FailureKind.PasswordRequired or FailureKind.PasswordWrong => ExitCodes.PasswordProblem,
+            _ => ExitCodes.Failed,
         };
 
         private static ExportOutcome RunCore(ExportOptions options, ExportProgress progress)
@@ -218,7 +218,7 @@ namespace SeldeVio
             {
                 outcome.Success = true;
                 outcome.OutputPath = publishedOutput;
-                outcome.ExitCode = 0;
+                outcome.ExitCode = ExitCodes.Success;
             }
             else
             {

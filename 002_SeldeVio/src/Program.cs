@@ -23,7 +23,7 @@ namespace SeldeVio
                 foreach (var remaining in leftovers)
                     Console.Error.WriteLine("error: the temporary folder '" + remaining + "' could not be deleted; it may contain the project as ETS decrypted it: delete it manually");
                 // Leftovers only override success; an existing failure code is kept.
-                if (leftovers.Length > 0 && exitCode == 0) exitCode = 4;
+                if (leftovers.Length > 0 && exitCode == ExitCodes.Success) exitCode = ExitCodes.CleanupFailed;
                 Console.Out.Flush();
                 Console.Error.Flush();
                 // Exiting explicitly ends the process even if ETS left threads or inherited pipes
@@ -32,9 +32,8 @@ namespace SeldeVio
                 return exitCode;
             }
 
-            // Exit code 3 matches ExitCodeOf(EtsUnavailable).
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                return 3;   // there is no WPF or ETS outside Windows
+                return ExitCodes.EtsUnavailable;   // there is no WPF or ETS outside Windows
             var application = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
             var window = new Ui.MainWindow();
             // A project file dropped on the executable (or given as a plain path) opens directly.

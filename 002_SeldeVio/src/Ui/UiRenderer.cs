@@ -108,12 +108,12 @@ namespace SeldeVio.Ui
                     encoder.Save(file);
                 }
                 Console.WriteLine("rendered " + pngPath);
-                return 0;
+                return ExitCodes.Success;
             }
             catch (Exception exception)
             {
                 Console.Error.WriteLine("error: " + exception);
-                return 1;
+                return ExitCodes.Failed;
             }
         }
 

@@ -34,7 +34,7 @@ namespace SeldeVio.Ui
             // Every path that closes the window also ends application.Run below.
             var application = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
             var window = new MainWindow { ShowInTaskbar = false, WindowState = WindowState.Minimized };
-            int exitCode = 1;
+            int exitCode = ExitCodes.Failed;
             bool started = false;
             int ticks = 0;
             // Holds the starting page, because PageShown reports only later pages.
@@ -60,7 +60,7 @@ namespace SeldeVio.Ui
                 if (!pages.SequenceEqual(expected))
                 {
                     Console.Error.WriteLine("ui-selftest: unexpected page order, expected " + String.Join(" > ", expected.ToArray()));
-                    exitCode = 1;
+                    exitCode = ExitCodes.Failed;
                 }
                 if (command.ResultFile != null) File.WriteAllText(command.ResultFile, ResultJson.Write(outcome), new UTF8Encoding(false));
                 timer.Stop();
