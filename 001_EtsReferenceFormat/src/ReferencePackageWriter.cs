@@ -115,11 +115,7 @@ namespace EtsReference.Format {
       // No secret may remain in the observation that flows into the package.
       context.Secrets.ScrubDiagnostics(observation);
 
-      ReferenceProfile profile;
-      {
-        List<string> profileViolations;
-        profile = ReferenceProfiles.Resolve(observation, out profileViolations);
-      }
+      var profile = ReferenceProfiles.Resolve(observation, out _);
 
       var artifacts = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
       var manifestSegments = new List<(int Index, ObservedSegment Segment, SegmentLocation Location, string DataFile, string MaskFile)>();
@@ -606,8 +602,7 @@ namespace EtsReference.Format {
           WriteAssembly(w, assembly, context, null);
         w.EndArray();
         // A failed run still carries the limitations of its own profile; without one, the System B list is used.
-        List<string> profileViolations;
-        var diagnosticsProfile = observation == null ? null : ReferenceProfiles.Resolve(observation, out profileViolations);
+        var diagnosticsProfile = observation == null ? null : ReferenceProfiles.Resolve(observation, out _);
         var notComparableOffline = (diagnosticsProfile ?? ReferenceProfiles.SystemB).NotComparableOffline;
         WriteNotComparable(w, notComparableOffline);
         w.StartArray("trace"); foreach (var line in observation?.TraceLines ?? new List<string>()) w.StringValue(redactor.Redact(line)); w.EndArray();

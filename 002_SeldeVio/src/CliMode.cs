@@ -28,8 +28,7 @@ namespace SeldeVio
             // Standard output and error are rewired as UTF-8 without a byte-order mark, so piped
             // output and the result JSON start with no BOM.
             System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false)) { AutoFlush = true });
-            var errOut = new StreamWriter(System.Console.OpenStandardError(), new System.Text.UTF8Encoding(false)) { AutoFlush = true };
-            System.Console.SetError(errOut);
+            System.Console.SetError(new StreamWriter(System.Console.OpenStandardError(), new System.Text.UTF8Encoding(false)) { AutoFlush = true });
 
             string problem;
             // A null command means the arguments were rejected; problem then holds the reason.

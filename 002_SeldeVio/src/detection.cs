@@ -108,8 +108,7 @@ namespace SeldeVio
                 // only the part before it is parsed.
                 var cut = candidate.IndexOf(' ');
                 var text = cut > 0 ? candidate.Substring(0, cut) : candidate;
-                Version parsed;
-                if (Version.TryParse(text, out parsed))
+                if (Version.TryParse(text, out _))
                     return text;
             }
             // "?" is not a valid version, so Classify returns Unsupported for it.

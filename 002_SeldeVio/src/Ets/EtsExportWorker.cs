@@ -67,8 +67,7 @@ namespace SeldeVio.Ets
         public EtsRunResult Run(ExportRequest request, ExportProgress progress)
         {
             // The password is revealed only when it is present and not yet cleared.
-            var secretList = new[] { request.Password != null && !request.Password.IsCleared ? request.Password.Reveal() : null };
-            var redactor = new SecretRedactor(secretList);
+            var redactor = new SecretRedactor(new[] { request.Password != null && !request.Password.IsCleared ? request.Password.Reveal() : null });
             try
             {
                 var result = RunSession(request, progress, redactor);

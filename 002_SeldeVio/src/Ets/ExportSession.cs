@@ -441,7 +441,7 @@ namespace SeldeVio.Ets
                string fullException = null;
                // An event without a rendered exception, or without the method, leaves the text as
                // it is.
-               try { fullException = Reflect.Call(Reflect.Method(loggingEvent.GetType(), "GetExceptionString") as MethodInfo, loggingEvent) as string; }
+               try { fullException = Reflect.Call(Reflect.Method(loggingEvent.GetType(), "GetExceptionString"), loggingEvent) as string; }
                catch (Exception) { /* no exception rendered */ }
                if (!string.IsNullOrWhiteSpace(fullException))
                   text += " (" + ImportCheckWriter.FirstLine(_secrets.Redact(fullException) ?? string.Empty) + ")";
@@ -1019,7 +1019,7 @@ namespace SeldeVio.Ets
          for (int index = 2; index < exportParameters.Length; index++)
          {
             string parameterType = Reflect.Format(exportParameters[index].ParameterType);
-            arguments[index] = parameterType == "Knx.Ets.Common.Security.IKeyProvider" ? (object)accessKey
+            arguments[index] = parameterType == "Knx.Ets.Common.Security.IKeyProvider" ? accessKey
                                : parameterType == "Knx.Ets.Common.Licensing.License" ? _licence
                                : null;
          }
