@@ -18,14 +18,14 @@ namespace SeldeVio
         {
             // ProgramData may be unset in unusual environments; the usual system location is used
             // then.
-            var appData = Environment.GetEnvironmentVariable("ProgramData") ?? @"C:\ProgramData";
+            var programData = Environment.GetEnvironmentVariable("ProgramData") ?? @"C:\ProgramData";
             // The per-user ETS cache/store (ETS6/Cache, My Products) is a global downloads & catalog
             // store, not the export project: an export must leave it untouched as well.
             var local = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? string.Empty;
             var locations = new List<string>
             {
-                Path.Combine(appData, "KNX", "ETS6", "ProductStore"),
-                Path.Combine(appData, "KNX", "ETS6", "ProjectStore"),
+                Path.Combine(programData, "KNX", "ETS6", "ProductStore"),
+                Path.Combine(programData, "KNX", "ETS6", "ProjectStore"),
             };
             // Without LOCALAPPDATA the per-user stores are skipped rather than resolved against a
             // relative path.

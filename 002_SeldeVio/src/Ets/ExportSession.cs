@@ -952,13 +952,13 @@ namespace SeldeVio.Ets
       {
          object project = _project;
          // The protection state comes from the imported project itself, not from the archive.
-         bool openState = Reflect.Get(project, "IsPasswordProtected") is bool protectedProject && protectedProject;
+         bool passwordProtected = Reflect.Get(project, "IsPasswordProtected") is bool protectedProject && protectedProject;
          MethodInfo open = project.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                               .FirstOrDefault(m => m.Name == "Open" && m.GetParameters().Length == 1
                                                    && Reflect.Format(m.GetParameters()[0].ParameterType) == "Knx.Ets.Common.Security.IKeyProvider")
                            ?? throw new OracleStepException("Project.Open(IKeyProvider) was not found");
          object keyProvider = null;
-         if (openState)
+         if (passwordProtected)
          {
             if (_keyProviders == null)
                throw new ExportFailure(FailureKind.PasswordRequired, "ETS reports the imported project as password protected, but no project password was given");
@@ -1161,9 +1161,9 @@ namespace SeldeVio.Ets
          // The directories are checked in ordinal order, so that the result's list is stable.
          foreach (string repository in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.Ordinal))
          {
-            object error = Reflect.Call(check, null, repository, null);
+            object state = Reflect.Call(check, null, repository, null);
             // A null result of the check is recorded as the text "null".
-            states.Add(new DirectoryState { Name = Path.GetFileName(repository), State = error?.ToString() ?? "null" });
+            states.Add(new DirectoryState { Name = Path.GetFileName(repository), State = state?.ToString() ?? "null" });
          }
          if (!keep)
             TryDeleteDirectory(directory);

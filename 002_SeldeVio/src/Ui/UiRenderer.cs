@@ -36,7 +36,7 @@ namespace SeldeVio.Ui
                 var key = mapping.TryGetValue(page, out var m) ? m : page;
                 var window = new MainWindow();
                 var ets = new EtsStatus { Support = EtsSupport.Tested, Directory = @"C:\Program Files (x86)\ETS6", Version = "6.4.8718.0" };
-                var etsOld = new EtsStatus { Support = EtsSupport.Untested, Directory = @"C:\Program Files (x86)\ETS6", Version = "6.5.9000.0" };
+                var etsUntested = new EtsStatus { Support = EtsSupport.Untested, Directory = @"C:\Program Files (x86)\ETS6", Version = "6.5.9000.0" };
                 var inspection = new ProjectInspection { IsValid = true, IsProtected = false, ProjectId = "P-0FE3", Length = 186368 };
                 var protectedInspection = new ProjectInspection { IsValid = true, IsProtected = true, ProjectId = "P-0FE3", Length = 3145728 };
                 const string input = @"C:\Users\demo\Documents\Haus.knxproj";
@@ -56,7 +56,7 @@ namespace SeldeVio.Ui
                         window.ApplyDemo(WizardPage.File, new EtsStatus { Support = EtsSupport.NotFound, Detail = "ETS 6 was not found" }, inspection, input, output, null, false, false, null);
                         break;
                     case "untested":
-                        window.ApplyDemo(WizardPage.File, etsOld, protectedInspection, input, output, null, false, false, null);
+                        window.ApplyDemo(WizardPage.File, etsUntested, protectedInspection, input, output, null, false, false, null);
                         break;
                     case "password":
                         window.ApplyDemo(WizardPage.Password, ets, protectedInspection, input, output, null, false, false, null);
